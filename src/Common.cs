@@ -1,4 +1,3 @@
-using Gemstone.IO;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 

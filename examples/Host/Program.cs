@@ -1,0 +1,126 @@
+// The host's part for the two adapters: sets the database, loads the active measurements, starts one adapter and reads typed commands.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Gemstone;
+using Gemstone.Configuration;
+using Gemstone.Data;
+using Gemstone.Data.Model;
+using Gemstone.Diagnostics;
+using Gemstone.StringExtensions;
+using Gemstone.Timeseries;
+using Gemstone.Timeseries.Adapters;
+using Gemstone.Timeseries.Model;
+using Microsoft.Data.Sqlite;
+using waveAppsDataTransfer;
+
+namespace Host;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        if (args.Length < 3 || args[0] is not ("subscriber" or "publisher") || args[0] == "subscriber" && args.Length < 4)
+        {
+            Console.Error.WriteLine("usage: Host subscriber <port> <database> <adapter name> [sql...]\n       Host publisher <host:port> <database> [sql...]");
+            return 1;
+        }
+
+        bool isSubscriber = args[0] == "subscriber";
+        DataSet dataSource = OpenDatabase(args[2], args.Skip(isSubscriber ? 4 : 3));
+        AdapterBase adapter = isSubscriber ? CreateSubscriber(args[3], int.Parse(args[1])) : CreatePublisher(args[1], dataSource);
+
+        adapter.StatusMessage += (_, e) => Console.WriteLine($"[{e.Argument1}] {e.Argument2}");
+        adapter.ProcessException += (_, e) => Console.WriteLine($"[{e.Argument1}] exception: {e.Argument2.Message}");
+        adapter.NewMeasurements += (_, e) => PrintAlarms(e.Argument.OfType<AlarmMeasurement>());
+        adapter.Initialize();
+        adapter.Start();
+
+        for (string line = Console.ReadLine(); line is not null; line = Console.ReadLine())
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            MethodInfo command = adapter.GetType().GetMethods().FirstOrDefault(method => method.IsDefined(typeof(AdapterCommandAttribute)) && method.Name.Equals(words.FirstOrDefault(), StringComparison.OrdinalIgnoreCase));
+
+            if (words is ["status"])
+                Console.Write(adapter.Status);
+            else if (command is not null)
+                command.Invoke(adapter, null);
+            else if (words is ["measurement", string signalID, string value] && adapter is DataPublisher publisher)
+                publisher.QueueMeasurementsForProcessing([new Measurement { Metadata = MeasurementKey.LookUpBySignalID(Guid.Parse(signalID)).Metadata, Timestamp = DateTime.UtcNow, Value = double.Parse(value) }]);
+            else if (words.Length > 0)
+                Console.WriteLine("commands: status, TestConnection, measurement <signalID> <value> (publisher)");
+        }
+
+        adapter.Dispose();
+        return 0;
+    }
+
+    /// <summary>
+    /// Points the settings at the SQLite database, runs the schema and the given SQL files, and loads the active measurements
+    /// into a data source and one measurement key a row.
+    /// </summary>
+    public static DataSet OpenDatabase(string database, IEnumerable<string> sqlFiles)
+    {
+        Settings.Instance.ConnectionString = $"Data Source={database}";
+        using AdoDataConnection connection = new(Settings.Instance);
+        using SqliteCommand command = connection.Connection.CreateCommand();
+
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Database"), "*.sql").Concat(sqlFiles))
+        {
+            command.CommandText = File.ReadAllText(file);
+            command.ExecuteNonQuery();
+        }
+
+        DataSet dataSource = new("Host");
+        DataTable activeMeasurements = dataSource.Tables.Add("ActiveMeasurements");
+        command.CommandText = "SELECT ID, SignalID, SignalType FROM ActiveMeasurements";
+
+        using (SqliteDataReader reader = command.ExecuteReader())
+            activeMeasurements.Load(reader);
+
+        foreach (DataRow row in activeMeasurements.Rows)
+            MeasurementKey.CreateOrUpdate(Guid.Parse((string)row["SignalID"]), (string)row["ID"]);
+
+        return dataSource;
+    }
+
+    /// <summary>
+    /// Creates the substation publisher: points its command channel at the server, resolves its input measurement filter
+    /// against the data source, then sets the keys and the data source.
+    /// </summary>
+    public static DataPublisher CreatePublisher(string server, DataSet dataSource)
+    {
+        DataPublisher publisher = new() { Name = "SUBSTATION" };
+        publisher.ConnectionString += $"; commandChannel={{server={server}}}";
+
+        Match filter = Regex.Match(publisher.ConnectionString.ParseKeyValuePairs()["InputMeasurementKeys"], @"^FILTER\s+(\w+)\s+WHERE\s+(.+)$", RegexOptions.IgnoreCase);
+        publisher.InputMeasurementKeys = dataSource.Tables[filter.Groups[1].Value].Select(filter.Groups[2].Value).Select(row => MeasurementKey.LookUpBySignalID(Guid.Parse((string)row["SignalID"]))).ToArray();
+        publisher.DataSource = dataSource;
+
+        return publisher;
+    }
+
+    /// <summary>
+    /// Creates the central subscriber, listening on loopback at the given port.
+    /// </summary>
+    public static DataSubscriber CreateSubscriber(string name, int port)
+    {
+        DataSubscriber subscriber = new() { Name = name };
+        subscriber.ConnectionString += $"; port={port}; interface=127.0.0.1";
+        return subscriber;
+    }
+
+    // Prints each alarm with the details of its event as stored in this side's database.
+    private static void PrintAlarms(IEnumerable<AlarmMeasurement> alarms)
+    {
+        using AdoDataConnection database = new(Settings.Instance);
+        TableOperations<EventDetails> eventDetailsTable = new(database);
+
+        foreach (AlarmMeasurement alarm in alarms)
+            Console.WriteLine($"ALARM {(alarm.Value == 0.0D ? "cleared" : "raised")}: signal {alarm.ID}, event {alarm.AlarmID}, at {(DateTime)alarm.AlarmTimestamp:yyyy-MM-dd HH:mm:ss.fff}, details \"{eventDetailsTable.QueryRecordWhere("EventGuid = {0}", alarm.AlarmID)?.Details}\"");
+    }
+}
