@@ -56,7 +56,9 @@ namespace Gemstone.Data.Model
         public IEnumerable<T> QueryRecords(string orderByExpression, RecordRestriction restriction, int limit = -1)
         {
             object[] names = restriction.Parameters.Select((_, index) => (object)$"@p{index}").ToArray();
-            using SqliteCommand command = Command($"SELECT * FROM {typeof(T).Name} WHERE {string.Format(restriction.FilterExpression, names)}{(orderByExpression is null ? "" : $" ORDER BY {orderByExpression}")} LIMIT {limit}");
+            using SqliteCommand command = Command($"SELECT * FROM {typeof(T).Name} WHERE {string.Format(restriction.FilterExpression, names)}{(orderByExpression is null ? "" : $" ORDER BY {orderByExpression}")} LIMIT @limit");
+
+            command.Parameters.AddWithValue("@limit", limit);
 
             for (int index = 0; index < names.Length; index++)
                 command.Parameters.AddWithValue((string)names[index], Value(restriction.Parameters[index]));

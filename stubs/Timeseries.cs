@@ -104,11 +104,16 @@ namespace Gemstone.Timeseries.Adapters
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class UIAdapterProtocolAttribute(string acronym, string assemblyName, string resourceName) : Attribute
+    public class UIAdapterProtocolAttribute : Attribute
     {
-        public string Acronym { get; } = acronym;
-        public string AssemblyName { get; } = assemblyName;
-        public string ResourceName { get; } = resourceName;
+        public UIAdapterProtocolAttribute(string acronym, string assemblyName, string resourceName)
+        {
+            AssemblyName = assemblyName;
+            ResourceName = resourceName;
+        }
+
+        public string AssemblyName { get; }
+        public string ResourceName { get; }
     }
 
     // One base under both sttp adapters: settings, status, lifetime and the host's events.

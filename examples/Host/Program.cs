@@ -1,4 +1,4 @@
-// The host's part for the two adapters: sets the database, loads the active measurements, starts one adapter and reads typed commands.
+// Stands in for the host program: starts one adapter over its own SQLite database and reads typed commands.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -6,11 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using Gemstone;
 using Gemstone.Configuration;
 using Gemstone.Data;
 using Gemstone.Data.Model;
-using Gemstone.Diagnostics;
 using Gemstone.StringExtensions;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
@@ -24,19 +22,26 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length < 3 || args[0] is not ("subscriber" or "publisher") || args[0] == "subscriber" && args.Length < 4)
+        bool isSubscriber = args.FirstOrDefault() == "subscriber";
+
+        if (args.Length < (isSubscriber ? 4 : 3))
         {
-            Console.Error.WriteLine("usage: Host subscriber <port> <database> <adapter name> [sql...]\n       Host publisher <host:port> <database> [sql...]");
+            Console.Error.WriteLine("usage: Host subscriber <port> <database> <name> [sql...] | Host publisher <host:port> <database> [sql...]");
             return 1;
         }
 
-        bool isSubscriber = args[0] == "subscriber";
         DataSet dataSource = OpenDatabase(args[2], args.Skip(isSubscriber ? 4 : 3));
         AdapterBase adapter = isSubscriber ? CreateSubscriber(args[3], int.Parse(args[1])) : CreatePublisher(args[1], dataSource);
 
         adapter.StatusMessage += (_, e) => Console.WriteLine($"[{e.Argument1}] {e.Argument2}");
         adapter.ProcessException += (_, e) => Console.WriteLine($"[{e.Argument1}] exception: {e.Argument2.Message}");
-        adapter.NewMeasurements += (_, e) => PrintAlarms(e.Argument.OfType<AlarmMeasurement>());
+        adapter.NewMeasurements += (_, e) =>
+        {
+            using AdoDataConnection database = new(Settings.Instance);
+
+            foreach (AlarmMeasurement alarm in e.Argument.OfType<AlarmMeasurement>())
+                Console.WriteLine($"ALARM {(alarm.Value == 0.0D ? "cleared" : "raised")}: event {alarm.AlarmID} at {(DateTime)alarm.AlarmTimestamp:yyyy-MM-dd HH:mm:ss.fff}, details \"{new TableOperations<EventDetails>(database).QueryRecordWhere("EventGuid = {0}", alarm.AlarmID)?.Details}\"");
+        };
         adapter.Initialize();
         adapter.Start();
 
@@ -50,19 +55,14 @@ public static class Program
             else if (command is not null)
                 command.Invoke(adapter, null);
             else if (words is ["measurement", string signalID, string value] && adapter is DataPublisher publisher)
-                publisher.QueueMeasurementsForProcessing([new Measurement { Metadata = MeasurementKey.LookUpBySignalID(Guid.Parse(signalID)).Metadata, Timestamp = DateTime.UtcNow, Value = double.Parse(value) }]);
-            else if (words.Length > 0)
-                Console.WriteLine("commands: status, TestConnection, measurement <signalID> <value> (publisher)");
+                publisher.QueueMeasurementsForProcessing([new Measurement { Metadata = MeasurementKey.LookUpBySignalID(Guid.Parse(signalID)).Metadata, Value = double.Parse(value) }]);
         }
 
         adapter.Dispose();
         return 0;
     }
 
-    /// <summary>
-    /// Points the settings at the SQLite database, runs the schema and the given SQL files, and loads the active measurements
-    /// into a data source and one measurement key a row.
-    /// </summary>
+    // Runs the schema and the given SQL files, then loads the active measurements and one key a row.
     public static DataSet OpenDatabase(string database, IEnumerable<string> sqlFiles)
     {
         Settings.Instance.ConnectionString = $"Data Source={database}";
@@ -75,7 +75,7 @@ public static class Program
             command.ExecuteNonQuery();
         }
 
-        DataSet dataSource = new("Host");
+        DataSet dataSource = new();
         DataTable activeMeasurements = dataSource.Tables.Add("ActiveMeasurements");
         command.CommandText = "SELECT ID, SignalID, SignalType FROM ActiveMeasurements";
 
@@ -88,39 +88,23 @@ public static class Program
         return dataSource;
     }
 
-    /// <summary>
-    /// Creates the substation publisher: points its command channel at the server, resolves its input measurement filter
-    /// against the data source, then sets the keys and the data source.
-    /// </summary>
+    // Resolves the publisher's input filter against the data source and sets the keys before the data source.
     public static DataPublisher CreatePublisher(string server, DataSet dataSource)
     {
         DataPublisher publisher = new() { Name = "SUBSTATION" };
         publisher.ConnectionString += $"; commandChannel={{server={server}}}";
 
-        Match filter = Regex.Match(publisher.ConnectionString.ParseKeyValuePairs()["InputMeasurementKeys"], @"^FILTER\s+(\w+)\s+WHERE\s+(.+)$", RegexOptions.IgnoreCase);
+        Match filter = Regex.Match(publisher.ConnectionString.ParseKeyValuePairs()["InputMeasurementKeys"], @"FILTER (\w+) WHERE (.+)");
         publisher.InputMeasurementKeys = dataSource.Tables[filter.Groups[1].Value].Select(filter.Groups[2].Value).Select(row => MeasurementKey.LookUpBySignalID(Guid.Parse((string)row["SignalID"]))).ToArray();
         publisher.DataSource = dataSource;
 
         return publisher;
     }
 
-    /// <summary>
-    /// Creates the central subscriber, listening on loopback at the given port.
-    /// </summary>
     public static DataSubscriber CreateSubscriber(string name, int port)
     {
         DataSubscriber subscriber = new() { Name = name };
         subscriber.ConnectionString += $"; port={port}; interface=127.0.0.1";
         return subscriber;
-    }
-
-    // Prints each alarm with the details of its event as stored in this side's database.
-    private static void PrintAlarms(IEnumerable<AlarmMeasurement> alarms)
-    {
-        using AdoDataConnection database = new(Settings.Instance);
-        TableOperations<EventDetails> eventDetailsTable = new(database);
-
-        foreach (AlarmMeasurement alarm in alarms)
-            Console.WriteLine($"ALARM {(alarm.Value == 0.0D ? "cleared" : "raised")}: signal {alarm.ID}, event {alarm.AlarmID}, at {(DateTime)alarm.AlarmTimestamp:yyyy-MM-dd HH:mm:ss.fff}, details \"{eventDetailsTable.QueryRecordWhere("EventGuid = {0}", alarm.AlarmID)?.Details}\"");
     }
 }
