@@ -307,9 +307,9 @@ public sealed class DataPublisher : sttp.DataPublisher
 
         foreach ((Guid signalID, bool endOfEvent) in alarmEvents)
         {
-            // One event record is taken per signal ID; an alarm without a stored event is logged
-            // and skipped, not sent.
-            EventDetails eventDetails = eventDetailsTable.QueryRecordWhere("MeasurementID = {0}", signalID);
+            // The latest event record (by start time) is taken per signal ID; an alarm without a
+            // stored event is logged and skipped, not sent.
+            EventDetails eventDetails = eventDetailsTable.QueryRecords("StartTime DESC", new RecordRestriction("MeasurementID = {0}", signalID), 1).FirstOrDefault();
 
             if (eventDetails is null)
             {

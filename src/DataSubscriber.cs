@@ -10,6 +10,7 @@ using sttp;
 using System;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using static waveAppsDataTransfer.Common;
@@ -146,7 +147,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
                     return;
                 }
 
-                if (!parameters.TryGetValue("Value", out value) || !double.TryParse(value, out double eventValue))
+                if (!parameters.TryGetValue("Value", out value) || !double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double eventValue))
                 {
                     OnStatusMessage(MessageLevel.Error, "Cannot process event publication request, failed to parse 'Value' parameter");
                     return;
@@ -174,7 +175,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
                 AlarmMeasurement alarmMeasurement = new()
                 {
                     Timestamp = DateTime.UtcNow,
-                    AlarmTimestamp = eventValue == 0.0D && endTime > 0L ? endTime : startTime,
+                    AlarmTimestamp = eventValue <= 0.0D && endTime > 0L ? endTime : startTime,
                     Value = eventValue,
                     AlarmID = eventID,
                     Metadata = key.Metadata
