@@ -270,7 +270,7 @@ public sealed class DataPublisher : sttp.DataPublisher
                 // Look for any alarm events in the measurements
                 IEnumerable<(Guid signalID, bool endOfEvent)> alarmMeasurements = measurementList
                     .Where(measurement => measurement.Metadata.Key.Source.Equals("EVENT", StringComparison.OrdinalIgnoreCase))
-                    .Select(measurement => (((ITimeseriesValue)measurement).ID, Math.Abs(measurement.AdjustedValue - 0.0D) < double.Epsilon));
+                    .Select(measurement => (measurement.ID, Math.Abs(measurement.AdjustedValue - 0.0D) < double.Epsilon));
 
                 foreach ((Guid signalID, bool endOfEvent) in alarmMeasurements)
                 {

@@ -11,13 +11,9 @@ using Gemstone.StringExtensions;
 
 namespace Gemstone.Timeseries
 {
-    public interface ITimeseriesValue
+    public interface IMeasurement
     {
         Guid ID { get; }
-    }
-
-    public interface IMeasurement : ITimeseriesValue
-    {
         MeasurementMetadata Metadata { get; }
         double AdjustedValue { get; }
     }
