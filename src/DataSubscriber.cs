@@ -185,33 +185,33 @@ public sealed class DataSubscriber : sttp.DataSubscriber
                 TableOperations<EventDetails> eventDetailsTable = new(database);
                 // The lookup is by EventGuid, so an event replayed after a reconnect updates its
                 // existing row instead of adding a duplicate.
-                EventDetails records = eventDetailsTable.QueryRecordWhere("EventGuid = {0}", eventID);
+                EventDetails eventRecord = eventDetailsTable.QueryRecordWhere("EventGuid = {0}", eventID);
 
                 // Any positive value counts as a raised alarm and creates or overwrites the
                 // record; zero or below counts as a clear.
                 if (eventValue > 0.0D)
                 {
                     // Signal has asserted a new alarm
-                    records ??= eventDetailsTable.NewRecord();
-                    records.StartTime = startTime;
-                    records.EndTime = endTime;
-                    records.EventGuid = eventID;
-                    records.Type = SubstationID;
-                    records.MeasurementID = signalID;
-                    records.Details = eventDetails;
-                    eventDetailsTable.AddNewOrUpdateRecord(records);
+                    eventRecord ??= eventDetailsTable.NewRecord();
+                    eventRecord.StartTime = startTime;
+                    eventRecord.EndTime = endTime;
+                    eventRecord.EventGuid = eventID;
+                    eventRecord.Type = SubstationID;
+                    eventRecord.MeasurementID = signalID;
+                    eventRecord.Details = eventDetails;
+                    eventDetailsTable.AddNewOrUpdateRecord(eventRecord);
                 }
                 else
                 {
                     // Signal has cleared existing alarm, update the EndTime for the record
-                    if (records is null)
+                    if (eventRecord is null)
                     {
                         OnStatusMessage(MessageLevel.Error, $"Failed to find existing event record \"{eventID}\" to update end of event");
                         return;
                     }
 
-                    records.EndTime = endTime;
-                    eventDetailsTable.UpdateRecord(records);
+                    eventRecord.EndTime = endTime;
+                    eventDetailsTable.UpdateRecord(eventRecord);
                 }
 
                 // The measurement is published only after the database write has completed.
